@@ -1,7 +1,6 @@
 using System;
 using BepInEx.Logging;
 using RoR2;
-using RoR2.Orbs;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -1,6 +1,5 @@
 using System;
 using RoR2;
-using RoR2.Orbs;
 using RoR2.Skills;
 using UnityEngine;
 

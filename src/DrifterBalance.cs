@@ -1,9 +1,7 @@
 using BepInEx.Logging;
 using EntityStates;
 using EntityStates.Drifter;
-using HG;
 using IL.EntityStates.Drifter;
-using IL.RoR2.Networking;
 using MonoMod.Cil;
 using RoR2;
 using System;

@@ -1,14 +1,6 @@
 using BepInEx.Logging;
 using EntityStates;
-using EntityStates.Headstompers;
-using HG;
-using IL.EntityStates.Drones;
-using IL.EntityStates.Engi.EngiWeapon;
-using IL.EntityStates.Headstompers;
-using IL.EntityStates.Quadruped.Weapon;
 using IL.RoR2;
-using IL.RoR2.Networking;
-using IL.RoR2.Stats;
 using MonoMod.Cil;
 using On.RoR2;
 using On.RoR2.Projectile;

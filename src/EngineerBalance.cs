@@ -1,16 +1,8 @@
 using BepInEx.Logging;
 using EntityStates;
-using EntityStates.Drones;
 using EntityStates.Engi.EngiWeapon;
 using EntityStates.Engi.Mine;
-using EntityStates.Quadruped.Weapon;
-using HG;
-using IL.EntityStates.Drones;
-using IL.EntityStates.Engi.EngiWeapon;
-using IL.EntityStates.Quadruped.Weapon;
 using IL.RoR2;
-using IL.RoR2.Networking;
-using IL.RoR2.Stats;
 using MonoMod.Cil;
 using On.RoR2;
 using RoR2;

@@ -3,7 +3,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates.FalseSon;
 using MonoMod.Cil;
-using MonoMod.Utils;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using RoR2;

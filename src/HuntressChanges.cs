@@ -139,9 +139,9 @@ namespace FendaRel
             try {
                 // The flag stops the multiplier from compounding if onLoad fires again.
                 if (!damageChanged) {
-                    // This needs both catalog hooks to have captured their targets first. If
-                    // either did not, the throw rolls back every Huntress change.
-                    if (ArrowRain.damageCoefficient <= 0f || blink == null || arrowRainZone == null)
+                    // This needs each installed catalog hook to have captured its target first. If
+                    // one did not, the throw rolls back every Huntress change.
+                    if (ArrowRain.damageCoefficient <= 0f || (ChangeGroups.Enabled("Huntress", "Utility") && blink == null) || arrowRainZone == null)
                         throw new InvalidOperationException("Huntress catalog setup was incomplete.");
                     originalDamage = ArrowRain.damageCoefficient;
                     // A coefficient of 2 becomes 2.1.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx.Logging;
 using MonoMod.Cil;
-using MonoMod.Utils;
 using RoR2;
 using RoR2.Projectile;
 using RoR2.Skills;

@@ -1,7 +1,6 @@
 using RoR2;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
-using EntityStates.Toolbot;
 using UnityEngine;
 
 namespace FendaRel

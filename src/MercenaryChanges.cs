@@ -8,7 +8,6 @@ using EntityStates.Merc;
 using EntityStates.Merc.Weapon;
 using MonoMod.Cil;
 using RoR2;
-using RoR2.Networking;
 using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -272,7 +271,7 @@ namespace FendaRel {
             // A tagged skill entered while the sword hitbox is still live copies the hitbox volume
             // and moves to the ability stage.
             PreserveVolume(swing);
-            swing.lifetime.Extend(ability: true);
+            swing.lifetime.Extend(hitboxStillActive: true);
             swing.abilityMachine = machine;
             swing.abilityState = next;
             retainedAttacks.Add(swing.attack);
@@ -301,7 +300,7 @@ namespace FendaRel {
           if (swing.lifetime.Stage == MercenaryBalance.HitboxStage.Primary &&
               activations.TryGetValue(next, out _) && IsPrimaryActive(swing)) {
             PreserveVolume(swing);
-            swing.lifetime.Extend(ability: true);
+            swing.lifetime.Extend(hitboxStillActive: true);
             swing.abilityMachine = machine;
             swing.abilityState = next;
             swing.abilityPending = true;

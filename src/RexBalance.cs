@@ -2,15 +2,12 @@ using System;
 using System.Linq;
 using BepInEx;
 using EntityStates;
-using EntityStates.Captain.Weapon;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using RoR2;
 using RoR2.Projectile;
 using RoR2.Skills;
-using RoR2.Stats;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace FendaRel
 {

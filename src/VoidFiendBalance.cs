@@ -3,13 +3,11 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using RoR2;
-using RoR2.Networking;
 using RoR2.Projectile;
 using RoR2.Skills;
 using System;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 
 namespace FendaRel;
 

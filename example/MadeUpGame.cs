@@ -19,10 +19,10 @@ namespace FendaRelExample
     public sealed class MadeUpGame
     {
         public GameObject PluginHost;
-        public SkillDef Blink, BanditRifle, Neurotoxin, FrenziedLeap, ScrapLauncher, CarbonizerBeam;
+        public SkillDef Blink, BanditRifle, Neurotoxin, FrenziedLeap, ScrapLauncher, CarbonizerBeam, Firewall;
         public SkillFamily MageUtility, MageSpecial;
         public GameObject MageBody, EngiBody, LoaderBody, ToolbotBody;
-        public GameObject ArrowRain, IceWall, ScrapGrenade, PolarMine, PolarField, Syringe, FruitSeed, CrocoBreath;
+        public GameObject ArrowRain, IceWall, ScrapGrenade, PolarMine, PolarField, Syringe, FruitSeed, CrocoBreath, FirewallShield;
         public BuffDef MercExpose, Fruiting;
         public GameObject TurretMaster, FruitPack;
 
@@ -85,7 +85,8 @@ namespace FendaRelExample
             ScrapLauncher = Skill("TOOLBOT_PRIMARY_ALT2_NAME", 1.5f, 4);
             CarbonizerBeam = Skill("ENGI_SPECIAL_ALT1_NAME", 0f);
             CarbonizerBeam.activationState = new EntityStates.SerializableEntityStateType(typeof(FireBeam));
-            SkillCatalog.SetSkillDefs(new[] { Blink, BanditRifle, Neurotoxin, FrenziedLeap, ScrapLauncher, CarbonizerBeam });
+            Firewall = Skill("DRONETECH_UTILITY_ALT_NAME", 12f);
+            SkillCatalog.SetSkillDefs(new[] { Blink, BanditRifle, Neurotoxin, FrenziedLeap, ScrapLauncher, CarbonizerBeam, Firewall });
 
             var flyUp = ScriptableObject.CreateInstance<UnlockableDef>();
             flyUp.cachedName = "Skills.Mage.FlyUp";
@@ -125,7 +126,8 @@ namespace FendaRelExample
             FruitSeed = Prefab("TreebotFruitSeedProjectile", typeof(ProjectileController), typeof(ProjectileDamage));
             FruitSeed.GetComponent<ProjectileDamage>().damageType = DamageType.FruitOnHit;
             CrocoBreath = Prefab("CrocoBreathProjectile", typeof(ProjectileController), typeof(ProjectileDotZone));
-            ProjectileCatalog.SetProjectilePrefabs(new[] { ArrowRain, IceWall, ScrapGrenade, PolarMine, PolarField, Syringe, FruitSeed, CrocoBreath });
+            FirewallShield = Prefab("ShieldProjectile50", typeof(ProjectileController), typeof(ProjectileShield));
+            ProjectileCatalog.SetProjectilePrefabs(new[] { ArrowRain, IceWall, ScrapGrenade, PolarMine, PolarField, Syringe, FruitSeed, CrocoBreath, FirewallShield });
 
             TurretMaster = Prefab("EngiWalkerTurretMaster", typeof(AISkillDriver), typeof(AISkillDriver));
             TurretMaster.GetComponents<AISkillDriver>()[0].movementType = AISkillDriver.MovementType.ChaseMoveTarget;

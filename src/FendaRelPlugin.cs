@@ -42,6 +42,7 @@ namespace FendaRel
                     case "Seeker": Enable(new SeekerChanges(Logger), c => c.Enable()); break;
                     case "CHEF": Enable(new ChefChanges(Logger), c => c.Enable()); break;
                     case "Drifter": Enable(new DrifterChanges(Logger), c => c.Enable()); break;
+                    case "Operator": Enable(new OperatorChanges(Logger), c => c.Enable()); break;
                 }
             }
             // These two install nothing, but are created like the others.

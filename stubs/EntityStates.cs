@@ -150,6 +150,17 @@ namespace EntityStates.Croco
     }
 }
 
+namespace EntityStates.Drone.DroneTech
+{
+    public class ChargeShield : BaseState
+    {
+        public bool releaseFiresShield;
+
+        public override void OnEnter() => Chain<On.EntityStates.Drone.DroneTech.ChargeShield.orig_OnEnter>(self => { })(this);
+        public override void OnExit() => Chain<On.EntityStates.Drone.DroneTech.ChargeShield.orig_OnExit>(self => { })(this);
+    }
+}
+
 namespace EntityStates.Drone.DroneWeapon
 {
     public class FireGatling : BaseState

@@ -333,6 +333,18 @@ namespace IL.RoR2
     }
 }
 
+namespace IL.RoR2.Projectile
+{
+    public static class ProjectileShield
+    {
+        public static event ILContext.Manipulator BlockProjectile
+        {
+            add => ILHooks.Add("RoR2.Projectile.ProjectileShield.BlockProjectile", value);
+            remove => ILHooks.Remove("RoR2.Projectile.ProjectileShield.BlockProjectile", value);
+        }
+    }
+}
+
 namespace IL.RoR2.UI
 {
     public static class SniperTargetViewer

@@ -204,6 +204,28 @@ namespace On.EntityStates.Croco
     }
 }
 
+namespace On.EntityStates.Drone.DroneTech
+{
+    public static class ChargeShield
+    {
+        public delegate void orig_OnEnter(global::EntityStates.Drone.DroneTech.ChargeShield self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Drone.DroneTech.ChargeShield self);
+        public static event hook_OnEnter OnEnter
+        {
+            add => HookDispatch.Add(typeof(orig_OnEnter), value);
+            remove => HookDispatch.Remove(typeof(orig_OnEnter), value);
+        }
+
+        public delegate void orig_OnExit(global::EntityStates.Drone.DroneTech.ChargeShield self);
+        public delegate void hook_OnExit(orig_OnExit orig, global::EntityStates.Drone.DroneTech.ChargeShield self);
+        public static event hook_OnExit OnExit
+        {
+            add => HookDispatch.Add(typeof(orig_OnExit), value);
+            remove => HookDispatch.Remove(typeof(orig_OnExit), value);
+        }
+    }
+}
+
 namespace On.EntityStates.Drone.DroneWeapon
 {
     public static class FireGatling
@@ -699,6 +721,22 @@ namespace On.RoR2.Projectile
         {
             add => HookDispatch.Add(typeof(orig_OnCollisionEnter), value);
             remove => HookDispatch.Remove(typeof(orig_OnCollisionEnter), value);
+        }
+
+        public delegate void orig_Start(global::RoR2.Projectile.ProjectileController self);
+        public delegate void hook_Start(orig_Start orig, global::RoR2.Projectile.ProjectileController self);
+        public static event hook_Start Start
+        {
+            add => HookDispatch.Add(typeof(orig_Start), value);
+            remove => HookDispatch.Remove(typeof(orig_Start), value);
+        }
+
+        public delegate void orig_OnDestroy(global::RoR2.Projectile.ProjectileController self);
+        public delegate void hook_OnDestroy(orig_OnDestroy orig, global::RoR2.Projectile.ProjectileController self);
+        public static event hook_OnDestroy OnDestroy
+        {
+            add => HookDispatch.Add(typeof(orig_OnDestroy), value);
+            remove => HookDispatch.Remove(typeof(orig_OnDestroy), value);
         }
     }
 

@@ -883,11 +883,15 @@ namespace RoR2.Projectile
         public int catalogIndex = -1;
         public float procCoefficient = 1f;
         public bool isPrediction;
+        public GameObject owner;
 
         public TeamFilter teamFilter => GetComponent<TeamFilter>();
 
         public void OnCollisionEnter(Collision collision) =>
             Chain<On.RoR2.Projectile.ProjectileController.orig_OnCollisionEnter>((self, c) => { })(this, collision);
+
+        public void Start() => Chain<On.RoR2.Projectile.ProjectileController.orig_Start>(self => { })(this);
+        void OnDestroy() => Chain<On.RoR2.Projectile.ProjectileController.orig_OnDestroy>(self => { })(this);
     }
 
     public class ProjectileDamage : MonoBehaviour
@@ -934,6 +938,7 @@ namespace RoR2.Projectile
     }
 
     public class SlowDownProjectiles : MonoBehaviour { }
+    public class ProjectileShield : MonoBehaviour { }
 }
 
 namespace RoR2

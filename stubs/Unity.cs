@@ -662,13 +662,79 @@ namespace UnityEngine.Networking
         public static void Spawn(GameObject obj) { }
     }
 
-    public static class NetworkClient
+    public class NetworkClient
     {
         public static bool active { get; set; }
+        readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
+
+        public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
+        public void UnregisterHandler(short msgType) => handlers.Remove(msgType);
+
+        internal void Receive(short msgType, NetworkReader reader)
+        {
+            if (handlers.TryGetValue(msgType, out var handler)) handler(new NetworkMessage { msgType = msgType, reader = reader });
+        }
+    }
+
+    public class NetworkManager
+    {
+        public static NetworkManager singleton = new NetworkManager();
+        public NetworkClient client = new NetworkClient();
+    }
+
+    /// Send delivers in-process to the handler registered on NetworkManager.singleton.client.
+    public class NetworkConnection
+    {
+        public bool Send(short msgType, MessageBase msg)
+        {
+            var writer = new NetworkWriter();
+            msg.Serialize(writer);
+            NetworkManager.singleton.client.Receive(msgType, new NetworkReader(writer));
+            return true;
+        }
+    }
+
+    public delegate void NetworkMessageDelegate(NetworkMessage netMsg);
+
+    public class NetworkMessage
+    {
+        public short msgType;
+        public NetworkReader reader;
+
+        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
+        {
+            var msg = new TMsg();
+            msg.Deserialize(reader);
+            return msg;
+        }
+    }
+
+    public abstract class MessageBase
+    {
+        public virtual void Serialize(NetworkWriter writer) { }
+        public virtual void Deserialize(NetworkReader reader) { }
+    }
+
+    /// Keeps the written values in order; a reader made from it reads them back.
+    public class NetworkWriter
+    {
+        internal readonly List<object> values = new List<object>();
+
+        public void Write(GameObject value) => values.Add(value);
+    }
+
+    public class NetworkReader
+    {
+        readonly Queue<object> values;
+
+        internal NetworkReader(NetworkWriter writer) { values = new Queue<object>(writer.values); }
+
+        public GameObject ReadGameObject() => (GameObject)values.Dequeue();
     }
 
     public class NetworkIdentity : Behaviour
     {
         public bool hasAuthority { get; set; } = true;
+        public NetworkConnection clientAuthorityOwner;
     }
 }

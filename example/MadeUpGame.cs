@@ -21,8 +21,8 @@ namespace FendaRelExample
         public GameObject PluginHost;
         public SkillDef Blink, BanditRifle, Neurotoxin, FrenziedLeap, ScrapLauncher, CarbonizerBeam;
         public SkillFamily MageUtility, MageSpecial;
-        public GameObject MageBody, EngiBody, LoaderBody, ToolbotBody;
-        public GameObject ArrowRain, IceWall, ScrapGrenade, PolarMine, PolarField, Syringe, FruitSeed, CrocoBreath;
+        public GameObject MageBody, EngiBody, LoaderBody, ToolbotBody, VoidSurvivorBody;
+        public GameObject ArrowRain, IceWall, ScrapGrenade, PolarMine, PolarField, Syringe, FruitSeed, CrocoBreath, CorruptedFlood;
         public BuffDef MercExpose, Fruiting;
         public GameObject TurretMaster, FruitPack;
 
@@ -102,7 +102,8 @@ namespace FendaRelExample
             LoaderBody.GetComponent<CharacterBody>().baseMaxHealth = 160f;
             LoaderBody.GetComponent<CharacterBody>().baseArmor = 20f;
             ToolbotBody = Prefab("ToolbotBody", typeof(CharacterBody));
-            BodyCatalog.SetBodyPrefabs(new[] { MageBody, EngiBody, LoaderBody, ToolbotBody });
+            VoidSurvivorBody = Prefab("VoidSurvivorBody", typeof(CharacterBody), typeof(VoidSurvivorController));
+            BodyCatalog.SetBodyPrefabs(new[] { MageBody, EngiBody, LoaderBody, ToolbotBody, VoidSurvivorBody });
 
             MercExpose = Buff("bdMercExpose");
             Fruiting = Buff("bdFruiting");
@@ -125,7 +126,12 @@ namespace FendaRelExample
             FruitSeed = Prefab("TreebotFruitSeedProjectile", typeof(ProjectileController), typeof(ProjectileDamage));
             FruitSeed.GetComponent<ProjectileDamage>().damageType = DamageType.FruitOnHit;
             CrocoBreath = Prefab("CrocoBreathProjectile", typeof(ProjectileController), typeof(ProjectileDotZone));
-            ProjectileCatalog.SetProjectilePrefabs(new[] { ArrowRain, IceWall, ScrapGrenade, PolarMine, PolarField, Syringe, FruitSeed, CrocoBreath });
+            CorruptedFlood = Prefab("VoidSurvivorCorruptedFloodProjectile", typeof(ProjectileController), typeof(ProjectileSimple), typeof(ProjectileImpactExplosion));
+            CorruptedFlood.GetComponent<ProjectileSimple>().desiredForwardSpeed = 70f;
+            CorruptedFlood.GetComponent<ProjectileSimple>().lifetime = 5f;
+            CorruptedFlood.GetComponent<ProjectileImpactExplosion>().blastRadius = 10f;
+            CorruptedFlood.GetComponent<ProjectileImpactExplosion>().lifetime = 5f;
+            ProjectileCatalog.SetProjectilePrefabs(new[] { ArrowRain, IceWall, ScrapGrenade, PolarMine, PolarField, Syringe, FruitSeed, CrocoBreath, CorruptedFlood });
 
             TurretMaster = Prefab("EngiWalkerTurretMaster", typeof(AISkillDriver), typeof(AISkillDriver));
             TurretMaster.GetComponents<AISkillDriver>()[0].movementType = AISkillDriver.MovementType.ChaseMoveTarget;

@@ -38,6 +38,7 @@ namespace FendaRel
                     case "Acrid": Enable(new AcridChanges(Logger), c => c.Enable()); break;
                     case "Mercenary": Enable(new MercenaryChanges(Logger), c => c.Enable()); break;
                     case "Railgunner": Enable(new RailgunnerChanges(Logger), c => c.Enable()); break;
+                    case "Void Fiend": Enable(new VoidFiendChanges(Logger), c => c.Enable()); break;
                     case "False Son": Enable(new FalseSonChanges(Logger), c => c.Enable()); break;
                     case "Seeker": Enable(new SeekerChanges(Logger), c => c.Enable()); break;
                     case "CHEF": Enable(new ChefChanges(Logger), c => c.Enable()); break;

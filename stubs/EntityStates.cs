@@ -344,3 +344,28 @@ namespace EntityStates.Treebot.Weapon
         public override void OnEnter() => Chain<On.EntityStates.Treebot.Weapon.FireSonicBoom.orig_OnEnter>(self => { })(this);
     }
 }
+
+namespace EntityStates.VoidSurvivor.Weapon
+{
+    public class ChargeCrushHealth : BaseState
+    {
+        public float baseDuration = 1f;
+
+        public override void OnEnter() => Chain<On.EntityStates.VoidSurvivor.Weapon.ChargeCrushHealth.orig_OnEnter>(self => { })(this);
+    }
+
+    public class CrushCorruption : BaseState
+    {
+        public float selfHealFraction = 0.25f;
+
+        public override void OnEnter() => Chain<On.EntityStates.VoidSurvivor.Weapon.CrushCorruption.orig_OnEnter>(self => { })(this);
+    }
+
+    public class CrushHealth : BaseState
+    {
+        public float selfHealFraction = -0.25f;
+        public float baseDuration = 1f;
+
+        public override void OnEnter() => Chain<On.EntityStates.VoidSurvivor.Weapon.CrushHealth.orig_OnEnter>(self => { })(this);
+    }
+}

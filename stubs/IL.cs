@@ -246,6 +246,18 @@ namespace IL.EntityStates.Treebot.Weapon
     }
 }
 
+namespace IL.EntityStates.VoidSurvivor.Weapon
+{
+    public static class FireHandBeam
+    {
+        public static event ILContext.Manipulator OnEnter
+        {
+            add => ILHooks.Add("EntityStates.VoidSurvivor.Weapon.FireHandBeam.OnEnter", value);
+            remove => ILHooks.Remove("EntityStates.VoidSurvivor.Weapon.FireHandBeam.OnEnter", value);
+        }
+    }
+}
+
 namespace IL.RoR2
 {
     public static class BulletAttack

@@ -445,6 +445,42 @@ namespace On.EntityStates.Treebot.Weapon
     }
 }
 
+namespace On.EntityStates.VoidSurvivor.Weapon
+{
+    public static class ChargeCrushHealth
+    {
+        public delegate void orig_OnEnter(global::EntityStates.VoidSurvivor.Weapon.ChargeCrushHealth self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.VoidSurvivor.Weapon.ChargeCrushHealth self);
+        public static event hook_OnEnter OnEnter
+        {
+            add => HookDispatch.Add(typeof(orig_OnEnter), value);
+            remove => HookDispatch.Remove(typeof(orig_OnEnter), value);
+        }
+    }
+
+    public static class CrushCorruption
+    {
+        public delegate void orig_OnEnter(global::EntityStates.VoidSurvivor.Weapon.CrushCorruption self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.VoidSurvivor.Weapon.CrushCorruption self);
+        public static event hook_OnEnter OnEnter
+        {
+            add => HookDispatch.Add(typeof(orig_OnEnter), value);
+            remove => HookDispatch.Remove(typeof(orig_OnEnter), value);
+        }
+    }
+
+    public static class CrushHealth
+    {
+        public delegate void orig_OnEnter(global::EntityStates.VoidSurvivor.Weapon.CrushHealth self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.VoidSurvivor.Weapon.CrushHealth self);
+        public static event hook_OnEnter OnEnter
+        {
+            add => HookDispatch.Add(typeof(orig_OnEnter), value);
+            remove => HookDispatch.Remove(typeof(orig_OnEnter), value);
+        }
+    }
+}
+
 namespace On
 {
     public static class JunkPickup

@@ -657,6 +657,7 @@ namespace RoR2
         {
             public HurtBox hitHurtBox;
             public Vector3 point;
+            public float distance;
         }
 
         /// Nothing is there to hit in this stand-in.
@@ -711,6 +712,12 @@ namespace RoR2
     }
 
     public class FalseSonController : MonoBehaviour { }
+
+    public class VoidSurvivorController : MonoBehaviour
+    {
+        public float corruptionPerSecondOutOfCombat;
+    }
+
     public class CameraRigController : MonoBehaviour { }
 
     public class LocalUser
@@ -921,7 +928,16 @@ namespace RoR2.Projectile
         public GameObject childrenProjectilePrefab;
     }
 
-    public class ProjectileImpactExplosion : ProjectileExplosion { }
+    public class ProjectileImpactExplosion : ProjectileExplosion
+    {
+        public float lifetime;
+    }
+
+    public class ProjectileSimple : MonoBehaviour
+    {
+        public float desiredForwardSpeed;
+        public float lifetime;
+    }
 
     public class ProjectileFuse : MonoBehaviour
     {

@@ -22,6 +22,8 @@ namespace FendaRel.Tests
         [InlineData("SEEKER_UTILITY_ALT1_DESCRIPTION", "Seeker", "Utility")]
         [InlineData("CHEF_SPECIAL_ALT1_DESCRIPTION", "CHEF", "Special")]
         [InlineData("DRIFTER_UTILITY_ALT_DESCRIPTION", "Drifter", "Utility")]
+        [InlineData("VOIDSURVIVOR_PRIMARY_DESCRIPTION", "Void Fiend", "Primary")]
+        [InlineData("DRONETECH_UTILITY_ALT_DESCRIPTION", "Operator", "Utility")]
         public void RevisedWhileTheGroupIsOnAndTheGamesTextOtherwise(string token, string survivor, string group)
         {
             var language = new Language();

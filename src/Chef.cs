@@ -118,7 +118,7 @@ internal sealed class ChefChanges : IDisposable
                 var projection = new Hook(typeof(KinematicCharacterController.KinematicCharacterMotor).GetMethod("HandleVelocityProjection", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? throw new MissingMethodException("KCC.HandleVelocityProjection"), (ProjectionHook)RollProjection);
                 cleanup.Add(projection.Dispose);
             }
-            log.LogInfo("CHEF changes ENABLED: Ice Box randomly selects one straight cube per cast, with two random trajectories and 1000% boost; Yes CHEF preserves Roll; Roll disables step climbing, caps slopes at 35 degrees and prevents collision/crest launches.");
+            log.LogInfo("CHEF changes ENABLED: Ice Box randomly selects one straight cube per cast, with two random trajectories and 1000% boost; Yes CHEF preserves Roll; Roll disables step climbing, caps slopes at 60 degrees and prevents collision/crest launches.");
         }
         catch (Exception ex)
         {

@@ -332,7 +332,7 @@ internal sealed class MercenaryMovementChanges : IDisposable
         if (loads.Length != 2)
             throw new InvalidOperationException("Blinding Assault preparation animation changed.");
         var cursor = new ILCursor(il);
-        cursor.Goto(loads[1], MoveType.AfterLabel);
+        cursor.Goto(loads[1], MoveType.After);
         cursor.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0);
         // Attack speed is floored at 0.01, so a duration grows to at most 100× its base. At attack
         // speed 2, a duration of 0.5 becomes 0.25.
@@ -364,7 +364,7 @@ internal sealed class MercenaryMovementChanges : IDisposable
         foreach (var load in sites)
         {
             var cursor = new ILCursor(il);
-            cursor.Goto(load, MoveType.AfterLabel);
+            cursor.Goto(load, MoveType.After);
             cursor.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0);
             cursor.EmitDelegate<Func<float, EntityState, float>>(
                 (duration, state) => duration / Mathf.Max(0.01f, Read(state, "attackSpeedStat")));

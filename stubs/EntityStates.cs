@@ -132,9 +132,16 @@ namespace EntityStates.Commando.CommandoWeapon
 
 namespace EntityStates.Croco
 {
+    /// Fires the cloud with the damage type that the body's CrocoDamageTypeController gives.
     public class Breath : BaseState
     {
-        public void FireProjectile() => Chain<On.EntityStates.Croco.Breath.orig_FireProjectile>(self => { })(this);
+        public DamageTypeCombo projectileDamageType;
+
+        public void FireProjectile() => Chain<On.EntityStates.Croco.Breath.orig_FireProjectile>(self =>
+        {
+            var controller = self.outer ? self.outer.GetComponent<CrocoDamageTypeController>() : null;
+            if (controller) self.projectileDamageType = controller.GetDamageType();
+        })(this);
     }
 
     public class ChainableLeap : BaseState

@@ -98,19 +98,16 @@ namespace FendaRel.Tests
         public void BlightProcBudgetAndBreathTickRules()
         {
             Assert.Equal(0f, AcridBalance.GetBlightProcCoefficient(0, 1));
-            Assert.Equal(0f, AcridBalance.GetBlightProcCoefficient(3, 0));
-            Assert.Equal(1f / 3f, AcridBalance.GetBlightProcCoefficient(15, 5), 5);
+            Assert.Equal(0f, AcridBalance.GetBlightProcCoefficient(3, -1));
             Assert.Equal(0.2f, AcridBalance.GetBlightProcCoefficient(2, 5), 5);
-            // One attacker with 2 stacks, one with 1, one stack whose attacker is gone.
+            // Ten stacks whose attacker is gone still count: a's 4 of 15 get 4/15, b's 1 gets 1/15, once each.
             var budget = new BlightProcBudget<string>();
-            budget.AddStack("a");
-            budget.AddStack("a");
-            budget.AddStack("b");
-            budget.AddUnattributedStack();
-            Assert.Equal(0.2f, budget.TakeProc("a"), 5);
+            for (int stack = 0; stack < 10; stack++) budget.AddUnattributedStack();
+            foreach (var attacker in new[] { "a", "a", "a", "a", "b" }) budget.AddStack(attacker);
+            Assert.Equal(4f / 15f, budget.TakeProc("a"), 5);
             Assert.Equal(0f, budget.TakeProc("a"));
             Assert.Equal(0f, budget.TakeProc("c"));
-            Assert.Equal(0.1f, budget.TakeProc("b"), 5);
+            Assert.Equal(1f / 15f, budget.TakeProc("b"), 5);
             var breath = new BreathTickSequence();
             var blights = new List<int>();
             for (int tick = 1; tick <= 9; tick++) if (breath.NextAppliesBlight()) blights.Add(tick);

@@ -46,9 +46,10 @@ namespace FendaRel.Tests
         }
 
         [Fact]
-        public void MissesFullStockOtherPeersAndDerivedStatesGetNoRefund()
+        public void MissesLongHoldsFullStockOtherPeersAndDerivedStatesGetNoRefund()
         {
             Assert.Equal(0f, Grapple(new FireHook(), 10, 0));
+            Assert.Equal(0f, Grapple(new FireHook(), 0, 51));
             Assert.Equal(0f, Grapple(new FireHook(), 0, 5, stock: 1));
             Assert.Equal(0f, Grapple(new FireHook(), 0, 5, authority: false));
             Assert.Equal(0f, Grapple(new OtherHook(), 0, 5));
@@ -57,9 +58,10 @@ namespace FendaRel.Tests
         [Fact]
         public void QuickGrappleAdmitsUpToOneSecondAttached()
         {
-            float fiftySteps = 0f;
-            for (int step = 0; step < 50; step++) fiftySteps += 0.02f;
-            Assert.True(LoaderBalance.QuickGrapple(true, fiftySteps));
+            // Thirty steps of 1/30 s sum to just over 1 in floats.
+            float thirtySteps = 0f;
+            for (int step = 0; step < 30; step++) thirtySteps += 1f / 30f;
+            Assert.True(LoaderBalance.QuickGrapple(true, thirtySteps));
             Assert.True(LoaderBalance.QuickGrapple(true, 0f));
             Assert.False(LoaderBalance.QuickGrapple(true, 1.001f));
             Assert.False(LoaderBalance.QuickGrapple(true, -0.01f));

@@ -11,6 +11,7 @@ using RoR2.Skills;
 using UnityEngine;
 using Xunit;
 using Op = Mono.Cecil.Cil.OpCodes;
+using static FendaRel.MercenaryBalance;
 
 namespace FendaRel.Tests
 {
@@ -115,8 +116,8 @@ namespace FendaRel.Tests
             var step = whirlwind.Delegates.Values.Single();
             Assert.Equal(new Vector3(0f, 0f, 5f), step.DynamicInvoke(new Vector3(0f, 0f, 5f), state, 0.25f));
             Assert.Equal(3.5f - 5f * Time.fixedDeltaTime, motor.rootMotion.z, 4);
-            step.DynamicInvoke(Vector3.zero, state, 0.5f);
-            step.DynamicInvoke(Vector3.zero, state, 0.75f);
+            // Past the end, or at an earlier age, nothing more is added.
+            foreach (var age in new[] { 0.5f, 0.75f, 0.25f }) step.DynamicInvoke(Vector3.zero, state, age);
             Assert.Equal(7f - 5f * Time.fixedDeltaTime, motor.rootMotion.z, 4);
         }
 
@@ -136,20 +137,20 @@ namespace FendaRel.Tests
         public void HitboxLifetimeAndAbilityContinuationRules()
         {
             // Waiting, then Primary, then Ability once; a primary that closes first is Finished for good.
-            var lifetime = new MercenaryBalance.HitboxLifetime();
+            var lifetime = new HitboxLifetime();
             lifetime.ObservePrimary(false);
             Assert.False(lifetime.Extend(true));
             lifetime.ObservePrimary(true);
             Assert.Equal((false, true, false), (lifetime.Extend(false), lifetime.Extend(true), lifetime.Extend(true)));
             lifetime.ObservePrimary(false);
-            Assert.Equal(MercenaryBalance.HitboxStage.Ability, lifetime.Stage);
-            var ended = new MercenaryBalance.HitboxLifetime();
+            Assert.Equal(HitboxStage.Ability, lifetime.Stage);
+            var ended = new HitboxLifetime();
             foreach (var active in new[] { true, false, true }) ended.ObservePrimary(active);
-            Assert.Equal((MercenaryBalance.HitboxStage.Finished, false), (ended.Stage, ended.Extend(true)));
-            Assert.True(MercenaryBalance.ContinuesAbility(M + "WhirlwindEntry", M + "WhirlwindAir"));
-            Assert.True(MercenaryBalance.ContinuesAbility(M + "EvisDash", M + "Evis"));
-            Assert.False(MercenaryBalance.ContinuesAbility(M + "Evis", M + "EvisDash"));
-            Assert.False(MercenaryBalance.ContinuesAbility(M + "PrepAssaulter2", M + "Evis"));
+            Assert.Equal((HitboxStage.Finished, false), (ended.Stage, ended.Extend(true)));
+            Assert.True(ContinuesAbility(M + "WhirlwindEntry", M + "WhirlwindAir"));
+            Assert.True(ContinuesAbility(M + "EvisDash", M + "Evis"));
+            Assert.False(ContinuesAbility(M + "Evis", M + "EvisDash"));
+            Assert.False(ContinuesAbility(M + "PrepAssaulter2", M + "Evis"));
         }
 
         [Fact]

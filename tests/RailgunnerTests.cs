@@ -9,6 +9,7 @@ using RoR2.Projectile;
 using UnityEngine;
 using Xunit;
 using Op = Mono.Cecil.Cil.OpCodes;
+using static FendaRel.RailgunnerBalance;
 
 namespace FendaRel.Tests
 {
@@ -126,6 +127,7 @@ namespace FendaRel.Tests
             {
                 var definition = new MethodDefinition("M", MethodAttributes.Public, Type("System.Void"));
                 foreach (var instruction in body) definition.Body.Instructions.Add(instruction);
+                Assert.NotEmpty(ILHooks.For(method));
                 foreach (var manipulate in ILHooks.For(method)) Assert.Throws<InvalidOperationException>(() => manipulate(new ILContext(definition)));
                 Assert.Equal(body, definition.Body.Instructions);
             }
@@ -135,11 +137,11 @@ namespace FendaRel.Tests
         public void PolarAndListenerRules()
         {
             // The edge is inside; past it, a negative distance, no radius, an enemy or inactive ward are not.
-            Assert.True(RailgunnerBalance.InsidePolar(225f, 15f, true, true));
-            Assert.DoesNotContain(true, new[] { RailgunnerBalance.InsidePolar(225.1f, 15f, true, true), RailgunnerBalance.InsidePolar(-1f, 15f, true, true),
-                RailgunnerBalance.InsidePolar(0f, 0f, true, true), RailgunnerBalance.InsidePolar(1f, 15f, false, true), RailgunnerBalance.InsidePolar(1f, 15f, true, false) });
-            Assert.Equal((1f, 0.5f, 1f), (RailgunnerBalance.ListenerVolume(true, true), RailgunnerBalance.ListenerVolume(false, true), RailgunnerBalance.ListenerVolume(false, false)));
-            Assert.Equal(2f, RailgunnerBalance.PolarJumpVelocityMultiplier * RailgunnerBalance.PolarJumpVelocityMultiplier, 5);
+            Assert.True(InsidePolar(225f, 15f, true, true));
+            Assert.DoesNotContain(true, new[] { InsidePolar(225.1f, 15f, true, true), InsidePolar(-1f, 15f, true, true),
+                InsidePolar(0f, 0f, true, true), InsidePolar(1f, 15f, false, true), InsidePolar(1f, 15f, true, false) });
+            Assert.Equal((1f, 0.5f, 1f), (ListenerVolume(true, true), ListenerVolume(false, true), ListenerVolume(false, false)));
+            Assert.Equal(2f, PolarJumpVelocityMultiplier * PolarJumpVelocityMultiplier, 5);
         }
     }
 }

@@ -96,7 +96,7 @@ namespace FendaRel
                 if (ChangeGroups.Enabled("Railgunner", "Secondary")) Add(() => On.RoR2.Util.PlaySound_string_GameObject += SecondarySound, () => On.RoR2.Util.PlaySound_string_GameObject -= SecondarySound);
                 // This hook is always installed. Gating happens per token inside Description.
                 Add(() => On.RoR2.Language.GetLocalizedStringByToken += Description, () => On.RoR2.Language.GetLocalizedStringByToken -= Description);
-                log.LogInfo("Railgunner changes ENABLED: 70% weak-point size; secondary firing volume normal for shooter/50% for other players; Polar Field 15m, native damage/slow, 1500 outward force, 0.1s post-stick fuse, allied landing protection and 50% higher jumps; Cryocharge radius +20% and shared freeze thresholds.");
+                log.LogInfo("Railgunner changes ENABLED: 70% weak-point size; secondary firing volume normal for shooter/50% for other players; Polar Field 15m, native damage/slow, 1500 outward force, 0.1s post-stick fuse, allied landing protection and 100% higher jumps; Cryocharge radius +20% and shared freeze thresholds.");
             }
             catch (Exception error) { Fail(error); }
         }

@@ -10,12 +10,6 @@ namespace FendaRel.Tests
     public class CaptainTests : PluginTest
     {
         /// Takes the bodies this test made out of the game's static lists.
-        public override void Dispose()
-        {
-            base.Dispose();
-            foreach (var body in CharacterBody.readOnlyInstancesList.ToArray()) UnityEngine.Object.Destroy(body.gameObject);
-        }
-
         static HealthComponent Member(TeamIndex team, float health = 100f)
         {
             var o = new GameObject("Body");

@@ -24,12 +24,6 @@ namespace FendaRel.Tests
         }
 
         /// Takes the bodies this test made out of the game's static lists.
-        public override void Dispose()
-        {
-            base.Dispose();
-            foreach (var body in CharacterBody.readOnlyInstancesList.ToArray()) UnityEngine.Object.Destroy(body.gameObject);
-        }
-
         static GameObject Body(TeamIndex team)
         {
             var o = Make("Body", typeof(CharacterBody), typeof(HealthComponent), typeof(TeamComponent), typeof(SphereCollider), typeof(EntityStateMachine));

@@ -5,6 +5,7 @@ using FendaRelExample;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
+using RoR2;
 using UnityEngine.Networking;
 using Xunit;
 
@@ -35,7 +36,14 @@ namespace FendaRel.Tests
             NetworkServer.active = NetworkClient.active = true;
         }
 
-        public virtual void Dispose() => Game.Unload();
+        /// <summary>
+        /// Also destroys the bodies a test made, so that none carries over into the next test.
+        /// </summary>
+        public void Dispose()
+        {
+            Game.Unload();
+            foreach (var body in CharacterBody.readOnlyInstancesList.ToArray()) UnityEngine.Object.Destroy(body.gameObject);
+        }
 
         static readonly ModuleDefinition module = ModuleDefinition.CreateModule("GameShape", ModuleKind.Dll);
 

@@ -17,12 +17,6 @@ namespace FendaRel.Tests
         const string Boom = "EntityStates.Treebot.Weapon.FireSonicBoom.OnEnter", Death = "RoR2.GlobalEventManager.OnCharacterDeath";
 
         /// Takes the bodies this test made out of the game's static lists.
-        public override void Dispose()
-        {
-            base.Dispose();
-            foreach (var body in CharacterBody.readOnlyInstancesList.ToArray()) UnityEngine.Object.Destroy(body.gameObject);
-        }
-
         static GameObject Make(float x, TeamIndex team, params Type[] types)
         {
             var o = new GameObject("Body");

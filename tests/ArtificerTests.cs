@@ -18,13 +18,6 @@ namespace FendaRel.Tests
         const string Shards = "EntityStates.Mage.Weapon.FireEarthShards", Wall = "EntityStates.Mage.Weapon.PrepWall", Fly = "EntityStates.Mage.FlyUpState",
             Flame = "EntityStates.Mage.Weapon.Flamethrower", TakeDamage = "RoR2.HealthComponent.TakeDamageProcess", HealthBar = "RoR2.HealthComponent.GetHealthBarValues";
 
-        static GameObject Make(string name, params Type[] types)
-        {
-            var o = new GameObject(name);
-            Array.ForEach(types, type => o.AddComponent(type));
-            return o;
-        }
-
         static Instruction I(OpCode op, object operand = null) => operand switch
         {
             FieldReference f => Instruction.Create(op, f),
@@ -43,14 +36,6 @@ namespace FendaRel.Tests
         static Instruction Skill(string name) => Fld("RoR2." + (name.StartsWith("skill") ? "InputBankTest" : "SkillLocator"), name, typeof(GenericSkill));
         static Instruction Instantiate => I(Op.Call, Method("UnityEngine.Object", "Instantiate", typeof(GameObject), typeof(GameObject)));
         static Instruction Store(string side) => I(Op.Stfld, Field(Flame, side + "FlamethrowerEffectInstance", typeof(GameObject)));
-
-        static void Refuses(string method, params Instruction[] code)
-        {
-            var before = code.Select(i => (i.OpCode, i.Operand)).ToArray();
-            Assert.Throws<InvalidOperationException>(() => Patched(method, code));
-            Assert.Equal(before, code.Select(i => (i.OpCode, i.Operand)));
-            Assert.Equal(code.Skip(1).Append(null), code.Select(i => i.Next));
-        }
 
         static object Run(ILContext context, int index, params object[] args) => context.Delegates[context.Body.Instructions[index]].DynamicInvoke(args);
 

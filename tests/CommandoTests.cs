@@ -16,13 +16,6 @@ namespace FendaRel.Tests
     {
         const string Barrage = "EntityStates.Commando.CommandoWeapon.FireBarrage";
 
-        static GameObject Make(string name, params Type[] types)
-        {
-            var o = new GameObject(name);
-            Array.ForEach(types, type => o.AddComponent(type));
-            return o;
-        }
-
         /// Takes the bodies this test made out of the game's static lists.
         static GameObject Body(TeamIndex team)
         {
@@ -43,14 +36,6 @@ namespace FendaRel.Tests
         }
 
         static GameObject Projectile(string name) => Make(name, typeof(ProjectileController), typeof(TeamFilter), typeof(Rigidbody), typeof(ProjectileOverlapAttack));
-
-        static void Refuses(string method, params Instruction[] code)
-        {
-            var before = code.Select(i => (i.OpCode, i.Operand)).ToArray();
-            Assert.Throws<InvalidOperationException>(() => Patched(method, code));
-            Assert.Equal(before, code.Select(i => (i.OpCode, i.Operand)));
-            Assert.Equal(code.Skip(1).Append(null), code.Select(i => i.Next));
-        }
 
         static Instruction Read(string name, Type type) => Instruction.Create(Op.Ldsfld, Field(Barrage, name, type));
 

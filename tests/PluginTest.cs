@@ -6,6 +6,7 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using RoR2;
+using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
 
@@ -79,6 +80,24 @@ namespace FendaRel.Tests
             Assert.NotEmpty(manipulators);
             foreach (var manipulator in manipulators) manipulator(context);
             return context;
+        }
+
+        protected static GameObject Make(string name, params Type[] types)
+        {
+            var o = new GameObject(name);
+            Array.ForEach(types, type => o.AddComponent(type));
+            return o;
+        }
+
+        /// <summary>
+        /// The recorded manipulators throw on this changed layout before editing any instruction.
+        /// </summary>
+        protected static void Refuses(string gameMethod, params Instruction[] code)
+        {
+            var before = code.Select(i => (i.OpCode, i.Operand)).ToArray();
+            Assert.Throws<InvalidOperationException>(() => Patched(gameMethod, code));
+            Assert.Equal(before, code.Select(i => (i.OpCode, i.Operand)));
+            Assert.Equal(code.Skip(1).Append(null), code.Select(i => i.Next));
         }
 
         protected static string[] OpCodes(ILContext context) => context.Body.Instructions.Select(i => i.OpCode.Name).ToArray();

@@ -26,14 +26,6 @@ namespace FendaRel.Tests
             return o;
         }
 
-        static void Refuses(string method, params Instruction[] code)
-        {
-            var before = code.Select(i => (i.OpCode, i.Operand)).ToArray();
-            Assert.Throws<InvalidOperationException>(() => Patched(method, code));
-            Assert.Equal(before, code.Select(i => (i.OpCode, i.Operand)));
-            Assert.Equal(code.Skip(1).Append(null), code.Select(i => i.Next));
-        }
-
         static Instruction Call(string name, Type returns) =>
             Instruction.Create(Op.Call, Method(name == "get_active" ? "UnityEngine.Networking.NetworkServer" : "EntityStates.EntityState", name, returns));
         static Instruction[] DeathCheck(OpCode load) => new[] { Instruction.Create(load), Instruction.Create(Op.Ldsfld, Field("RoR2.RoR2Content/Buffs", "Fruiting", typeof(BuffDef))),

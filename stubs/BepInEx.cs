@@ -84,6 +84,7 @@ namespace BepInEx.Configuration
         readonly string path;
         readonly Dictionary<ConfigDefinition, string> orphaned = new Dictionary<ConfigDefinition, string>();
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
+        static readonly ManualLogSource log = new ManualLogSource("BepInEx");
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -105,8 +106,12 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
             var definition = new ConfigDefinition(section, key);
-            var value = orphaned.TryGetValue(definition, out var text)
-                ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
+            var value = defaultValue;
+            if (orphaned.TryGetValue(definition, out var text))
+            {
+                try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                catch (FormatException) { log.LogWarning($"Setting [{section}] {key} = {text} is not a {typeof(T).Name}; the default {defaultValue} is used."); }
+            }
             orphaned.Remove(definition);
             var entry = new ConfigEntry<T>(definition, value, description);
             entries.Add(entry);

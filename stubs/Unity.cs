@@ -2,6 +2,7 @@
 // (components, a transform hierarchy, Destroy, Instantiate); vectors, quaternions and Mathf compute
 // for real; physics, rendering, audio and particles only keep the values set on them.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -22,6 +23,42 @@ namespace UnityEngine
             var copy = (Object)MemberwiseClone();
             copy.id = ++nextId;
             return copy;
+        }
+
+        /// As Unity's Instantiate leaves a copy: its own arrays, lists and dictionaries, and its
+        /// references to objects copied with it pointed at their copies.
+        internal void Relink(Dictionary<Object, Object> copies)
+        {
+            for (var type = GetType(); type != typeof(Object); type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    field.SetValue(this, Relinked(field.GetValue(this), copies));
+        }
+
+        static object Relinked(object value, Dictionary<Object, Object> copies)
+        {
+            switch (value)
+            {
+                case Object o:
+                    return copies.TryGetValue(o, out var copy) ? copy : o;
+                case Array array:
+                    var items = (Array)array.Clone();
+                    for (int i = 0; i < items.Length; i++) items.SetValue(Relinked(items.GetValue(i), copies), i);
+                    return items;
+                case IDictionary dictionary:
+                    var entries = (IDictionary)Activator.CreateInstance(value.GetType());
+                    foreach (DictionaryEntry entry in dictionary) entries.Add(Relinked(entry.Key, copies), Relinked(entry.Value, copies));
+                    return entries;
+                case IList list:
+                    var elements = (IList)Activator.CreateInstance(value.GetType());
+                    foreach (var element in list) elements.Add(Relinked(element, copies));
+                    return elements;
+                case ValueType _ when !value.GetType().IsPrimitive && !value.GetType().IsEnum:
+                    foreach (var field in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                        field.SetValue(value, Relinked(field.GetValue(value), copies));
+                    return value;
+                default:
+                    return value;
+            }
         }
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
@@ -50,7 +87,13 @@ namespace UnityEngine
             obj.destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => original is GameObject g ? (T)(Object)g.Clone(null) : (T)original.Copy();
+        public static T Instantiate<T>(T original) where T : Object
+        {
+            if (original is GameObject g) return (T)(Object)g.Clone();
+            var copy = original.Copy();
+            copy.Relink(new Dictionary<Object, Object> { [original] = copy });
+            return (T)copy;
+        }
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
@@ -126,9 +169,21 @@ namespace UnityEngine
             return default;
         }
 
-        internal GameObject Clone(Transform parent)
+        internal GameObject Clone()
+        {
+            var copies = new Dictionary<Object, Object>();
+            var clone = Clone(null, copies);
+            var components = copies.Values.OfType<Component>().Where(c => !(c is Transform)).ToArray();
+            foreach (var component in components) component.Relink(copies);
+            foreach (var component in components) component.Start(true);
+            return clone;
+        }
+
+        GameObject Clone(Transform parent, Dictionary<Object, Object> copies)
         {
             var clone = new GameObject(parent == null ? name + "(Clone)" : name) { layer = layer, activeSelfValue = activeSelfValue };
+            copies[this] = clone;
+            copies[transform] = clone.transform;
             clone.transform.localPosition = transform.localPosition;
             clone.transform.localRotation = transform.localRotation;
             clone.transform.localScale = transform.localScale;
@@ -138,9 +193,9 @@ namespace UnityEngine
                 var copy = (Component)component.Copy();
                 copy.gameObject = clone;
                 clone.components.Add(copy);
+                copies[component] = copy;
             }
-            foreach (var child in transform.children.ToArray()) child.gameObject.Clone(clone.transform);
-            foreach (var component in clone.components.Skip(1)) component.Start(true);
+            foreach (var child in transform.children.ToArray()) child.gameObject.Clone(clone.transform, copies);
             return clone;
         }
     }

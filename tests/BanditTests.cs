@@ -55,6 +55,8 @@ namespace FendaRel.Tests
             Assert.Equal(new[] { -1, -1, -1, -1, -1, 6, -1, -1 }, displays.Select(d => d.maximumStockCountToBeValid));
             Assert.Equal(new[] { "Stock, 5", "Stock, 6" }, displays.Skip(6).Select(d => d.target.name));
             Assert.Equal(new[] { 5, 6 }, displays.Skip(6).Select(d => d.minimumStockCountToBeValid));
+            Assert.All(displays.Skip(6), d => Assert.Same(reticle.transform, d.target.transform.parent));
+            Assert.Equal((6, 6), (prefab.transform.childCount, prefab.GetComponent<CrosshairController>().skillStockSpriteDisplays.Length));
             reticle.GetComponent<HudElement>().targetCharacterBody = skill.characterBody;
             reticle.LateUpdate();
             Assert.Equal(new[] { -8f, 0f, 8f, 16f, 0f, 0f, 24f, 32f }, displays.Select(d => d.target.transform.localPosition.x));

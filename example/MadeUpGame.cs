@@ -41,6 +41,17 @@ namespace FendaRelExample
 
         public void Unload() => UnityEngine.Object.Destroy(PluginHost);
 
+        /// <summary>
+        /// Starts a client as the game does once the plug-ins are loaded, and tells the game's
+        /// listeners about it.
+        /// </summary>
+        public NetworkClient StartClient()
+        {
+            NetworkManager.singleton.client = new NetworkClient();
+            RoR2.Networking.NetworkManagerSystem.onStartClientGlobal?.Invoke(NetworkManager.singleton.client);
+            return NetworkManager.singleton.client;
+        }
+
         static SkillDef Skill(string token, float cooldown, int stock = 1)
         {
             var skill = ScriptableObject.CreateInstance<SkillDef>();

@@ -8,6 +8,7 @@ using UnityEngine;
 var game = new MadeUpGame();
 game.Load(typeof(FendaRel.FendaRelPlugin).Assembly);
 game.LoadCatalogs();
+game.StartClient();
 
 var language = new Language();
 Console.WriteLine();

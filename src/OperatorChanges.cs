@@ -7,6 +7,7 @@ using EntityStates.Drone.DroneTech;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using RoR2;
+using RoR2.Networking;
 using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -46,8 +47,8 @@ namespace FendaRel
                         () => IL.RoR2.Projectile.ProjectileShield.BlockProjectile -= BlockSite);
                     Add(() => GlobalEventManager.onServerDamageDealt += ShieldDamage,
                         () => GlobalEventManager.onServerDamageDealt -= ShieldDamage);
-                    Add(() => NetworkManager.singleton.client.RegisterHandler(OperatorBalance.RefundMessageId, Refund),
-                        () => NetworkManager.singleton.client.UnregisterHandler(OperatorBalance.RefundMessageId));
+                    Add(() => NetworkManagerSystem.onStartClientGlobal += RegisterRefund,
+                        () => { NetworkManagerSystem.onStartClientGlobal -= RegisterRefund; NetworkManager.singleton.client?.UnregisterHandler(OperatorBalance.RefundMessageId); });
                 }
                 Add(() => On.RoR2.Language.GetLocalizedStringByToken += Description,
                     () => On.RoR2.Language.GetLocalizedStringByToken -= Description);
@@ -156,6 +157,8 @@ namespace FendaRel
             if (identity && identity.clientAuthorityOwner != null)
                 identity.clientAuthorityOwner.Send(OperatorBalance.RefundMessageId, new RefundMessage { body = firewall.slot.gameObject });
         }
+
+        private static void RegisterRefund(NetworkClient client) => client.RegisterHandler(OperatorBalance.RefundMessageId, Refund);
 
         // Runs on the owner's client: credits the FIREWALL slot of the body the server named.
         private static void Refund(NetworkMessage message)

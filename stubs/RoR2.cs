@@ -799,6 +799,14 @@ namespace RoR2.ContentManagement
     }
 }
 
+namespace RoR2.Networking
+{
+    public static class NetworkManagerSystem
+    {
+        public static Action<NetworkClient> onStartClientGlobal;
+    }
+}
+
 namespace RoR2.CharacterAI
 {
     public class AISkillDriver : MonoBehaviour

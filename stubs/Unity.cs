@@ -734,7 +734,7 @@ namespace UnityEngine.Networking
     public class NetworkManager
     {
         public static NetworkManager singleton = new NetworkManager();
-        public NetworkClient client = new NetworkClient();
+        public NetworkClient client;
     }
 
     /// Send delivers in-process to the handler registered on NetworkManager.singleton.client.
@@ -744,7 +744,7 @@ namespace UnityEngine.Networking
         {
             var writer = new NetworkWriter();
             msg.Serialize(writer);
-            NetworkManager.singleton.client.Receive(msgType, new NetworkReader(writer));
+            NetworkManager.singleton.client?.Receive(msgType, new NetworkReader(writer));
             return true;
         }
     }

@@ -41,6 +41,7 @@ namespace FendaRel.Tests
         [Fact]
         public void UnusedFirewallRefundsHalfItsCooldownOnceItsShieldIsGone()
         {
+            Game.StartClient();
             var slot = Body();
             var shield = Use(slot);
             Assert.Equal(0f, slot.rechargeStopwatch);
@@ -76,6 +77,24 @@ namespace FendaRel.Tests
 
             Assert.Equal(0f, blocker.rechargeStopwatch);
             Assert.Equal(0f, hitter.rechargeStopwatch);
+        }
+
+        sealed class BodyMessage : MessageBase
+        {
+            public GameObject body;
+            public override void Serialize(NetworkWriter writer) => writer.Write(body);
+        }
+
+        [Fact]
+        public void UnloadTakesTheRefundHandlerOffTheRunningClientAndLeavesNewClientsWithout()
+        {
+            Game.StartClient();
+            var slot = Body();
+            Game.Unload();
+            new NetworkConnection().Send(OperatorBalance.RefundMessageId, new BodyMessage { body = slot.gameObject });
+            Game.StartClient();
+            new NetworkConnection().Send(OperatorBalance.RefundMessageId, new BodyMessage { body = slot.gameObject });
+            Assert.Equal(0f, slot.rechargeStopwatch);
         }
 
         [Fact]

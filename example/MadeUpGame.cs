@@ -45,11 +45,10 @@ namespace FendaRelExample
         /// Starts a client as the game does once the plug-ins are loaded, and tells the game's
         /// listeners about it.
         /// </summary>
-        public NetworkClient StartClient()
+        public void StartClient()
         {
-            NetworkManager.singleton.client = new NetworkClient();
-            RoR2.Networking.NetworkManagerSystem.onStartClientGlobal?.Invoke(NetworkManager.singleton.client);
-            return NetworkManager.singleton.client;
+            var client = NetworkManager.singleton.client = new NetworkClient();
+            RoR2.Networking.NetworkManagerSystem.onStartClientGlobal?.Invoke(client);
         }
 
         static SkillDef Skill(string token, float cooldown, int stock = 1)

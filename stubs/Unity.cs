@@ -40,6 +40,8 @@ namespace UnityEngine
             {
                 case Object o:
                     return copies.TryGetValue(o, out var copy) ? copy : o;
+                case ParticleSystem.Module module:
+                    return module.Copy();
                 case Array array:
                     var items = (Array)array.Clone();
                     for (int i = 0; i < items.Length; i++) items.SetValue(Relinked(items.GetValue(i), copies), i);
@@ -641,6 +643,12 @@ namespace UnityEngine
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
         }
 
+        /// Instantiate gives each copy of a system its own modules with the original's values.
+        public abstract class Module
+        {
+            internal Module Copy() => (Module)MemberwiseClone();
+        }
+
         public struct MinMaxCurve
         {
             public MinMaxCurve(float constant) { this.constant = constant; curveMultiplier = 1f; curve = null; }
@@ -659,7 +667,7 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient { gradient = gradient };
         }
 
-        public class MainModule
+        public class MainModule : Module
         {
             public ParticleSystemSimulationSpace simulationSpace { get; set; }
             public ParticleSystemScalingMode scalingMode { get; set; }
@@ -677,26 +685,26 @@ namespace UnityEngine
             public MinMaxCurve gravityModifier { get; set; }
         }
 
-        public class ShapeModule
+        public class ShapeModule : Module
         {
             public bool enabled { get; set; } = true;
             public ParticleSystemShapeType shapeType { get; set; }
             public Vector3 scale { get; set; } = Vector3.one;
         }
 
-        public class EmissionModule
+        public class EmissionModule : Module
         {
             public bool enabled { get; set; } = true;
             public float rateOverTimeMultiplier { get; set; } = 10f;
         }
 
-        public class SizeOverLifetimeModule
+        public class SizeOverLifetimeModule : Module
         {
             public bool enabled { get; set; }
             public MinMaxCurve size { get; set; } = 1f;
         }
 
-        public class ColorOverLifetimeModule
+        public class ColorOverLifetimeModule : Module
         {
             public bool enabled { get; set; }
             public MinMaxGradient color { get; set; } = Color.white;

@@ -27,8 +27,11 @@ namespace FendaRel.Tests
             RoR2Application.onLoad();
             Assert.Equal(2.25f * 1.05f, ArrowRainState.damageCoefficient, 4);
 
-            var zone = Zone(UnityEngine.Object.Instantiate(Game.ArrowRain));
+            var prefabArrows = Zone(Game.ArrowRain).GetComponentInChildren<ParticleSystem>();
+            var zone = UnityEngine.Object.Instantiate(Game.ArrowRain).GetComponent<ProjectileDotZone>();
+            var second = UnityEngine.Object.Instantiate(Game.ArrowRain).GetComponent<ProjectileDotZone>();
             zone.Start();
+            second.Start();
             var box = zone.GetComponent<HitBoxGroup>().hitBoxes[0];
             Assert.False(zone.isSphereOverlap);
             Assert.Equal(new Vector3(0f, 59f, 0f), box.transform.position);
@@ -37,6 +40,8 @@ namespace FendaRel.Tests
             Assert.Equal(new Vector3(15f, 15f, 102f), arrows.shape.scale);
             Assert.Equal(new Vector3(0f, 59f, 0f), arrows.transform.position);
             Assert.Equal((4096, 1020f), (arrows.main.maxParticles, arrows.emission.rateOverTimeMultiplier));
+            Assert.Equal(1020f, second.GetComponentInChildren<ParticleSystem>().emission.rateOverTimeMultiplier);
+            Assert.Equal((1000, 10f), (prefabArrows.main.maxParticles, prefabArrows.emission.rateOverTimeMultiplier));
             zone.Start();
             Assert.Same(box, zone.GetComponent<HitBoxGroup>().hitBoxes[0]);
 

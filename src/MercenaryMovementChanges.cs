@@ -171,8 +171,8 @@ internal sealed class MercenaryMovementChanges : IDisposable
 
     /// <summary>
     /// Reuses the body's own get_fixedAge reference, so First throws if the method never reads
-    /// fixedAge. Pushes this and this.fixedAge after the value already on the stack, matching the
-    /// (native, state, age) order of CurveMovement.
+    /// fixedAge. Pushes this.fixedAge after the value and the state that the caller pushed,
+    /// matching the (native, state, age) order of CurveMovement.
     /// </summary>
     static void EmitAge(ILCursor cursor, ILContext il)
     {

@@ -135,7 +135,7 @@ namespace FendaRel {
                     if(!body) throw new InvalidOperationException("Artificer's body prefab was not found.");
                     originalAcceleration = body.baseAcceleration;
                     artificerBody = body;
-                    body.baseAcceleration = 60f;
+                    body.baseAcceleration = ArtificerBalance.BaseAcceleration;
                 }
             } catch(Exception e) {
                 Dispose();
@@ -213,7 +213,7 @@ namespace FendaRel {
             CharacterBody body = self.outer.GetComponent<CharacterBody>();
             // This replaces whatever damage orig set with 310% of body damage. Without a body,
             // orig's value stays.
-            if(body) info.damage = body.damage * 3.1f;
+            if(body) info.damage = body.damage * ArtificerBalance.PlasmaDamage;
         }
 
         static void Slow(DamageReport report) {
@@ -225,12 +225,12 @@ namespace FendaRel {
             // cannot be matched to a prefab.
             if(!p || p.catalogIndex < 0) return;
             GameObject prefab = ProjectileCatalog.GetProjectilePrefab(p.catalogIndex);
-            if(prefab && prefab.name == "MageLightningboltBasic") report.victimBody.AddTimedBuff(JunkContent.Buffs.Slow30, 2f);
+            if(prefab && prefab.name == "MageLightningboltBasic") report.victimBody.AddTimedBuff(JunkContent.Buffs.Slow30, ArtificerBalance.SlowDuration);
         }
 
         static void FlameEnter(On.EntityStates.Mage.Weapon.Flamethrower.orig_OnEnter orig, Flamethrower self) {
             // Set before orig so that OnEnter already works with the 30 m range.
-            self.maxDistance = 30f;
+            self.maxDistance = ArtificerBalance.FlameRange;
             orig(self);
         }
         static void FlameVisuals(ILContext il) {
@@ -251,7 +251,7 @@ namespace FendaRel {
             if(!effect) return effect;
             Vector3 s = effect.transform.localScale;
             // Lengthens the effect along z, for example a depth of 2 becomes 3.
-            s.z *= 1.5f;
+            s.z *= ArtificerBalance.FlameLengthScale;
             effect.transform.localScale = s;
             foreach(ParticleSystem particles in effect.GetComponentsInChildren<ParticleSystem>(true)) {
                 ParticleSystem.MainModule main = particles.main;

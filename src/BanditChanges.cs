@@ -101,7 +101,7 @@ namespace FendaRel
                         throw new InvalidOperationException("Bandit Blast's rifle SkillDef was not found.");
                     rifleSkill = candidate;
                     originalMaxStock = candidate.baseMaxStock;
-                    candidate.baseMaxStock = 6;
+                    candidate.baseMaxStock = BanditBalance.BlastBaseCharges;
                 }
             }
             catch (Exception error)
@@ -118,7 +118,7 @@ namespace FendaRel
             // Halves the per-shot bloom only for Blast; other primaries sharing this base keep
             // theirs.
             if (self.GetType() == typeof(EntityStates.Bandit2.Weapon.Bandit2FireRifle))
-                self.spreadBloomValue *= 0.5f;
+                self.spreadBloomValue *= BanditBalance.BlastBloomMultiplier;
             orig(self);
         }
 
@@ -161,10 +161,10 @@ namespace FendaRel
         {
             // Runs after the original so the halving and scaling apply to the values it set.
             orig(self, attack);
-            attack.spreadPitchScale *= 0.5f;
-            attack.spreadYawScale *= 0.5f;
+            attack.spreadPitchScale *= BanditBalance.BlastSpreadMultiplier;
+            attack.spreadYawScale *= BanditBalance.BlastSpreadMultiplier;
             // A radius of 1 becomes 1.2.
-            attack.radius *= 1.2f;
+            attack.radius *= BanditBalance.BlastRadiusMultiplier;
             // Only world geometry stops the bullet, so it passes through enemies.
             attack.stopperMask = RoR2.LayerIndex.world.mask;
         }

@@ -216,8 +216,7 @@ namespace FendaRel
             if (shocking && shocking.canBeStunned && shocking.targetStateMachine)
                 return;
 
-            // 5 seconds, the same as TaserSlowDuration.
-            report.victimBody.AddTimedBuff(RoR2Content.Buffs.Slow50, 5f);
+            report.victimBody.AddTimedBuff(RoR2Content.Buffs.Slow50, CaptainBalance.TaserSlowDuration);
         }
 
         private static void HealingBeacon(On.RoR2.HealingWard.orig_HealOccupants orig, HealingWard self)

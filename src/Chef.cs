@@ -171,7 +171,7 @@ internal sealed class ChefChanges : IDisposable
         var c = new ILCursor(il);
         c.Goto(load, MoveType.After);
         c.Emit(OpCodes.Pop);
-        c.Emit(OpCodes.Ldc_R4, 10f);
+        c.Emit(OpCodes.Ldc_R4, ChefBalance.BoostedIceDamage);
     }
 
     private static bool IsRolling(GameObject body) =>

@@ -124,7 +124,7 @@ sealed class EngineerChanges : IDisposable
                 engineerBody = body;
                 originalBaseDamage = body.baseDamage;
                 originalLevelDamage = body.levelDamage;
-                if (ChangeGroups.Enabled("Engineer", "Stats")) { body.baseDamage = 13f; body.levelDamage = 2.6f; }
+                if (ChangeGroups.Enabled("Engineer", "Stats")) { body.baseDamage = EngineerBalance.BaseDamage; body.levelDamage = EngineerBalance.LevelDamage; }
             }
         }
         catch (Exception error) { Fail(error); }
@@ -191,7 +191,7 @@ sealed class EngineerChanges : IDisposable
     {
         // Exact type match, so subclasses and other arming states keep their scale; it is set
         // before orig so OnEnter sees it.
-        if (self.GetType() == typeof(EntityStates.Engi.Mine.MineArmingFull)) self.damageScale = 10f / 3f;
+        if (self.GetType() == typeof(EntityStates.Engi.Mine.MineArmingFull)) self.damageScale = EngineerBalance.PressureMineFullDamageScale;
         orig(self);
     }
 

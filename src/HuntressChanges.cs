@@ -104,7 +104,7 @@ namespace FendaRel
                 if (blink == null) {
                     blink = skillDefs.Single(s => s.skillNameToken == "HUNTRESS_UTILITY_NAME");
                     originalBlinkCooldown = blink.baseRechargeInterval;
-                    blink.baseRechargeInterval = 6f;
+                    blink.baseRechargeInterval = HuntressBalance.BlinkCooldown;
                 }
             } catch (Exception error) { Fail(error); }
             // This runs even when the change failed, so the skill catalog still loads with vanilla
@@ -145,7 +145,7 @@ namespace FendaRel
                         throw new InvalidOperationException("Huntress catalog setup was incomplete.");
                     originalDamage = ArrowRain.damageCoefficient;
                     // A coefficient of 2 becomes 2.1.
-                    ArrowRain.damageCoefficient *= 1.05f;
+                    ArrowRain.damageCoefficient *= HuntressBalance.ArrowRainDamageMultiplier;
                     damageChanged = true;
                     log.LogInfo($"Huntress catalog setup ready: Arrow Rain damage {originalDamage:0.###} -> {ArrowRain.damageCoefficient:0.###}.");
                 }
@@ -172,7 +172,7 @@ namespace FendaRel
                     // and a 4 m box centred at 10: bottom 8, top 110, centre 59, height 102.
                     float bottom = Mathf.Min(self.transform.position.y,
                         original.position.y - Mathf.Abs(baseScale.y) * 0.5f);
-                    float top = self.transform.position.y + 100f;
+                    float top = self.transform.position.y + HuntressBalance.ArrowRainVerticalReach;
                     GameObject extension = new GameObject("ZalriroArrowRainVerticalHitbox");
                     extension.layer = original.gameObject.layer;
                     extension.transform.position = new Vector3(original.position.x,

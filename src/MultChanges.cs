@@ -142,7 +142,7 @@ namespace FendaRel
                     // Captured before multBody is set, for the same reason as in Skills.
                     originalAcceleration = body.baseAcceleration;
                     multBody = body;
-                    body.baseAcceleration = 60f;
+                    body.baseAcceleration = MultBalance.BaseAcceleration;
                 }
             }
             catch (Exception error) { Fail(error); }
@@ -190,7 +190,7 @@ namespace FendaRel
             var fired = info.damageType.damageSource == DamageSource.Primary ? skills.primary :
                         info.damageType.damageSource == DamageSource.Secondary ? skills.secondary : null;
             if (fired && fired.skillDef && fired.skillDef.skillNameToken == "TOOLBOT_PRIMARY_ALT3_NAME")
-                attacker.AddTimedBuff(RoR2.RoR2Content.Buffs.CrocoRegen, 0.5f);
+                attacker.AddTimedBuff(RoR2.RoR2Content.Buffs.CrocoRegen, MultBalance.PowerSawRegenDuration);
         }
 
         private static string Description(On.RoR2.Language.orig_GetLocalizedStringByToken orig, Language self, string token)

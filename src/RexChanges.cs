@@ -137,8 +137,8 @@ namespace FendaRel
         /// </summary>
         private static void Harvest(On.EntityStates.Treebot.TreebotFireFruitSeed.orig_OnEnter orig, EntityStates.Treebot.TreebotFireFruitSeed self)
         {
-            self.damageCoefficient = 1f;
-            self.baseDuration = 0.25f;
+            self.damageCoefficient = RexBalance.HarvestDamage;
+            self.baseDuration = RexBalance.HarvestRecovery;
             orig(self);
         }
         private static void FruitDeath(ILContext il) => RexBalance.PatchFruitDeathBuffCheck(il.Body);
@@ -173,7 +173,7 @@ namespace FendaRel
             if (!Util.HasEffectiveAuthority(self.outer.networkIdentity) || !body.characterMotor) return;
             // Gives the vertical speed that reaches airKnockbackDistance under the computed
             // downward acceleration, then reduced to 90%.
-            float upward = Trajectory.CalculateInitialYSpeedForHeight(self.airKnockbackDistance, -RexBalance.LaunchAcceleration(body.acceleration, body.moveSpeed, body.baseMoveSpeed)) * 0.9f;
+            float upward = Trajectory.CalculateInitialYSpeedForHeight(self.airKnockbackDistance, -RexBalance.LaunchAcceleration(body.acceleration, body.moveSpeed, body.baseMoveSpeed)) * RexBalance.LaunchMultiplier;
             // The existing velocity is kept. ignoreGroundStick lets a grounded motor actually
             // leave the ground.
             PhysForceInfo force = PhysForceInfo.Create(); force.force = Vector3.up * upward; force.massIsOne = true; force.resetVelocity = false; force.ignoreGroundStick = true;
@@ -183,7 +183,7 @@ namespace FendaRel
         {
             // A 180° cone searches all directions, giving a 13 m sphere with no line of sight.
             // Every team is gathered here and the friendly-fire check decides later.
-            BullseyeSearch search = new BullseyeSearch { teamMaskFilter = TeamMask.all, searchOrigin = source.footPosition, searchDirection = Vector3.down, maxAngleFilter = 180f, maxDistanceFilter = 13f, filterByLoS = false, sortMode = BullseyeSearch.SortMode.None };
+            BullseyeSearch search = new BullseyeSearch { teamMaskFilter = TeamMask.all, searchOrigin = source.footPosition, searchDirection = Vector3.down, maxAngleFilter = 180f, maxDistanceFilter = RexBalance.DisperseRadius, filterByLoS = false, sortMode = BullseyeSearch.SortMode.None };
             search.RefreshCandidates(); search.FilterOutGameObject(source.gameObject);
             BodyIndex clay = BodyCatalog.FindBodyIndex("ClayBossBody");
             // Bodies with several hurtboxes are handled once each.
@@ -191,18 +191,18 @@ namespace FendaRel
             {
                 HealthComponent victim = hurtbox.healthComponent;
                 if (!victim || !victim.alive || !victim.body || !FriendlyFireManager.ShouldSplashHitProceed(victim, source.teamComponent.teamIndex)) continue;
-                CharacterBody body = victim.body; body.AddTimedBuff(RoR2Content.Buffs.Weak, 4f);
+                CharacterBody body = victim.body; body.AddTimedBuff(RoR2Content.Buffs.Weak, RexBalance.WeakenDuration);
                 SetStateOnHurt state = body.GetComponent<SetStateOnHurt>(); if (state) state.SetStun(-1f);
                 // Flattened so the push is purely outward, with a fixed lift. For a target
                 // straight above the feet, only the 8 upward remains.
-                Vector3 toward = body.corePosition - source.footPosition; toward.y = 0f; Vector3 knock = toward.normalized * 20f + Vector3.up * 8f;
+                Vector3 toward = body.corePosition - source.footPosition; toward.y = 0f; Vector3 knock = toward.normalized * RexBalance.EnemyPushSpeed + Vector3.up * RexBalance.EnemyLiftSpeed;
                 Rigidbody rigidbody = body.GetComponent<Rigidbody>();
                 // Worked example: mass 100, suitability 0.5, Clay 1.5 gives 20×100×0.5×1.5 = 1500
                 // outward and 600 upward.
                 float mass = body.characterMotor ? body.characterMotor.mass : rigidbody ? rigidbody.mass : 1f;
                 float suitability = EntityStates.Treebot.Weapon.FireSonicBoom.shoveSuitabilityCurve.Evaluate(mass);
                 // Applies 1x when the Clay body is not in the catalog.
-                float clayScale = clay != BodyIndex.None && body.bodyIndex == clay ? 1.5f : 1f;
+                float clayScale = clay != BodyIndex.None && body.bodyIndex == clay ? RexBalance.ClayDunestriderPushMultiplier : 1f;
                 victim.TakeDamageForce(knock * mass * suitability * clayScale, true, true);
                 // A zero-damage hit tagged Utility lets on-hit effects run and gives it a skill
                 // source.
@@ -227,27 +227,27 @@ namespace FendaRel
             // Drone gatling hits carry no skill source. They count while that drone's FireGatling
             // is entering and the drone itself is the inflictor. Only the team that planted the
             // Fruiting can harvest it, at a 20% chance per hit.
-            if (victim.GetBuffCount(fruitBuff) > 0 && fruitTeams.TryGetValue(victim, out FruitingTeam marked) && RexBalance.IsEligibleHit(info.rejected, info.delayedDamageSecondHalf, info.dotIndex != DotController.DotIndex.None || (info.damageType.damageSource & DamageSource.DoT) != 0, !info.procChainMask.Equals(default(ProcChainMask)), ((info.damageType.damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0 || (untaggedDroneShots.Count > 0 && untaggedDroneShots.Peek() == attacker.gameObject && info.inflictor == attacker.gameObject)) , attacker.teamComponent && attacker.teamComponent.teamIndex == marked.team, report.damageDealt) && UnityEngine.Random.value < 0.20f)
+            if (victim.GetBuffCount(fruitBuff) > 0 && fruitTeams.TryGetValue(victim, out FruitingTeam marked) && RexBalance.IsEligibleHit(info.rejected, info.delayedDamageSecondHalf, info.dotIndex != DotController.DotIndex.None || (info.damageType.damageSource & DamageSource.DoT) != 0, !info.procChainMask.Equals(default(ProcChainMask)), ((info.damageType.damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0 || (untaggedDroneShots.Count > 0 && untaggedDroneShots.Peek() == attacker.gameObject && info.inflictor == attacker.gameObject)) , attacker.teamComponent && attacker.teamComponent.teamIndex == marked.team, report.damageDealt) && UnityEngine.Random.value < RexBalance.FruitChance)
             {
                 // Each drop consumes one stack.
                 victim.RemoveOldestTimedBuff(fruitBuff);
                 GameObject pickup = UnityEngine.Object.Instantiate(fruitPrefab, victim.corePosition, UnityEngine.Random.rotation);
                 // Heals 15% of max health with no flat part, and only for the planting team.
-                HealthPickup pack = pickup.GetComponentInChildren<HealthPickup>(); pack.flatHealing = 0f; pack.fractionalHealing = 0.15f; pickup.GetComponent<TeamFilter>().teamIndex = marked.team;
+                HealthPickup pack = pickup.GetComponentInChildren<HealthPickup>(); pack.flatHealing = 0f; pack.fractionalHealing = RexBalance.FruitHealing; pickup.GetComponent<TeamFilter>().teamIndex = marked.team;
                 NetworkServer.Spawn(pickup);
                 // Queued rather than dealt now, so the 4x bonus lands after the outermost damage
                 // call finishes instead of nesting inside it.
-                if (report.victim.alive) pendingBonuses.Enqueue(new BonusHit { victim = report.victim, info = new DamageInfo { attacker = attacker.gameObject, damage = attacker.damage * 4f, crit = false, procCoefficient = 0f, position = victim.corePosition, dotIndex = DotController.DotIndex.None, damageType = new DamageTypeCombo() } });
+                if (report.victim.alive) pendingBonuses.Enqueue(new BonusHit { victim = report.victim, info = new DamageInfo { attacker = attacker.gameObject, damage = attacker.damage * RexBalance.FruitBonusDamage, crit = false, procCoefficient = 0f, position = victim.corePosition, dotIndex = DotController.DotIndex.None, damageType = new DamageTypeCombo() } });
             }
             if (IsHarvest(info) && !info.delayedDamageSecondHalf && info.dotIndex == DotController.DotIndex.None && report.damageDealt > 0f && report.victim.alive && attacker.teamComponent)
             {
                 // Clearing and re-adding gives every stack a fresh 10 s timer.
                 int stacks = RexBalance.StacksAfterHarvest(victim.GetBuffCount(fruitBuff));
                 victim.ClearTimedBuffs(fruitBuff);
-                for (int i = 0; i < stacks; i++) victim.AddTimedBuff(fruitBuff, 10f);
+                for (int i = 0; i < stacks; i++) victim.AddTimedBuff(fruitBuff, RexBalance.FruitDuration);
                 // The most recent harvester's team owns all of the stacks.
                 fruitTeams.GetValue(victim, _ => new FruitingTeam()).team = attacker.teamComponent.teamIndex;
-                victim.AddTimedBuff(RoR2Content.Buffs.Weak, 4f);
+                victim.AddTimedBuff(RoR2Content.Buffs.Weak, RexBalance.WeakenDuration);
             }
         }
         private void FinishDamage(On.RoR2.HealthComponent.orig_TakeDamageProcess orig, HealthComponent self, DamageInfo info)

@@ -12,12 +12,10 @@ using UnityEngine.Networking;
 
 namespace FendaRel {
   internal static class AcridBalance {
-    // Config
     internal const string ConfigSection = "Acrid";
     internal const string ConfigKey = "EnableAcridChanges";
     internal const string ConfigDescription = "Enable all Acrid passive and skill changes and descriptions. Restart the game after changing this setting.";
 
-    // Numeric rules and Blight budget
     internal const float BlightBaseDuration = 8f;
     internal const float BlightProcPerStack = 0.1f;
     internal const int BreathBlightTickInterval = 4;
@@ -38,7 +36,6 @@ namespace FendaRel {
         Math.Min(attackerStacks, totalStacks) / totalStacks;
     }
 
-    // Descriptions
     internal static string GetDescription(string token) {
       switch (token) {
         case "CROCO_PASSIVE_ALT_DESCRIPTION":
@@ -165,15 +162,12 @@ namespace FendaRel {
         stackAttackerField = stackType.GetField("attackerObject") ??
           throw new System.MissingFieldException("DotStack.attackerObject");
 
-        // Skills
         Add(() => On.RoR2.Skills.SkillCatalog.SetSkillDefs += SkillDefs,
             () => On.RoR2.Skills.SkillCatalog.SetSkillDefs -= SkillDefs);
-        // Projectiles and attack effects
         if (ChangeGroups.Enabled(AcridBalance.ConfigSection, "Special")) {
           Add(() => On.RoR2.ProjectileCatalog.SetProjectilePrefabs += Projectiles,
               () => On.RoR2.ProjectileCatalog.SetProjectilePrefabs -= Projectiles);
         }
-        // Passive logic
         if (ChangeGroups.Enabled(AcridBalance.ConfigSection, "Passive")) {
           Add(() => On.RoR2.DotController.InflictDot_refInflictDotInfo += BlightDuration,
               () => On.RoR2.DotController.InflictDot_refInflictDotInfo -= BlightDuration);
@@ -186,7 +180,6 @@ namespace FendaRel {
           Add(() => On.RoR2.HealthComponent.TakeDamage += BlightDamage,
               () => On.RoR2.HealthComponent.TakeDamage -= BlightDamage);
         }
-        // Survivability and damage rules
         if (ChangeGroups.Enabled(AcridBalance.ConfigSection, "Stats")) {
           Add(() => On.EntityStates.Croco.Spawn.OnEnter += ProtectSpawn,
               () => On.EntityStates.Croco.Spawn.OnEnter -= ProtectSpawn);
@@ -213,7 +206,6 @@ namespace FendaRel {
           Add(() => GlobalEventManager.onServerDamageDealt += DamageDealt,
               () => GlobalEventManager.onServerDamageDealt -= DamageDealt);
         }
-        // Descriptions
         Add(() => On.RoR2.Language.GetLocalizedStringByToken += Description,
             () => On.RoR2.Language.GetLocalizedStringByToken -= Description);
         log.LogInfo("Acrid changes ENABLED: spawn protection, non-Poisonous Vicious Wounds finisher, 8s " +
@@ -237,7 +229,6 @@ namespace FendaRel {
       log.LogError($"Acrid setup failed; restored its values and removed its hooks. {error}");
     }
 
-    // Cleanup
     public void Dispose() {
       // The buff is removed only on the server, where ProtectSpawn added it. The map is cleared
       // either way.
@@ -283,7 +274,6 @@ namespace FendaRel {
           originalFrenziedLeapCooldown = nextFrenziedLeap.baseRechargeInterval;
           neurotoxin = nextNeurotoxin;
           frenziedLeap = nextFrenziedLeap;
-          // Skills
           if (ChangeGroups.Enabled(AcridBalance.ConfigSection, "Secondary")) {
             nextNeurotoxin.baseRechargeInterval = AcridBalance.NeurotoxinCooldown;
           }
@@ -300,7 +290,6 @@ namespace FendaRel {
 
     private void Projectiles(On.RoR2.ProjectileCatalog.orig_SetProjectilePrefabs orig, GameObject[] prefabs) {
       try {
-        // Projectiles and attack effects
         if (!breathProjectilePrefab) {
           GameObject breath =
             prefabs.Single(p => p.name == "CrocoBreathProjectile");
@@ -320,7 +309,6 @@ namespace FendaRel {
 
     private static void BlightDuration(On.RoR2.DotController.orig_InflictDot_refInflictDotInfo orig,
                                        ref InflictDotInfo info) {
-      // Passive logic
       if (info.dotIndex == DotController.DotIndex.Blight) {
         // Replaces the requested duration of every Blight application, whatever its source.
         info.duration = AcridBalance.BlightBaseDuration;
@@ -331,7 +319,6 @@ namespace FendaRel {
     private void BlightTick(On.RoR2.DotController.orig_EvaluateDotStacksForType orig,
                             DotController self, DotController.DotIndex index,
                             float deltaTime, out int remaining) {
-      // Passive logic
       if (!NetworkServer.active || index != DotController.DotIndex.Blight) {
         orig(self, index, deltaTime, out remaining);
         return;
@@ -358,7 +345,6 @@ namespace FendaRel {
 
     private static void BlightDamage(On.RoR2.HealthComponent.orig_TakeDamage orig,
                                      HealthComponent self, DamageInfo info) {
-      // Passive logic
       BlightTickContext context = activeBlightTick;
       // Only Blight damage from the controller being evaluated is adjusted. Other damage during
       // the tick keeps its coefficient.
@@ -377,7 +363,6 @@ namespace FendaRel {
 
     private void ProtectSpawn(On.EntityStates.Croco.Spawn.orig_OnEnter orig, Spawn self) {
       orig(self);
-      // Survivability and damage rules
       CharacterBody body = self.outer ? self.outer.GetComponent<CharacterBody>() : null;
       // The ContainsKey check keeps one buff per state, so OnExit removes exactly what was added.
       if (NetworkServer.active && body && !protectedSpawns.ContainsKey(self)) {
@@ -387,7 +372,6 @@ namespace FendaRel {
     }
 
     private void EndSpawnProtection(On.EntityStates.Croco.Spawn.orig_OnExit orig, Spawn self) {
-      // Survivability and damage rules
       CharacterBody body;
       // Only a state that added the buff removes it.
       if (protectedSpawns.TryGetValue(self, out body)) {
@@ -406,11 +390,9 @@ namespace FendaRel {
 
     private static DamageTypeCombo FrenziedLeapDamageType(On.EntityStates.Croco.ChainableLeap.orig_GetBlastDamageType
         orig, ChainableLeap self) {
-      // Skills
       DamageTypeCombo combo = orig(self);
       CrocoDamageTypeController damageType =
         self.outer.GetComponent<CrocoDamageTypeController>();
-      // Projectiles and attack effects
       if (damageType) { combo |= damageType.GetDamageType(); }
       return combo;
     }
@@ -421,7 +403,6 @@ namespace FendaRel {
       finally { --breathProjectileSetupDepth; }
     }
 
-    // Projectiles and attack effects
     private static DamageTypeCombo CrocoDamageType(On.RoR2.CrocoDamageTypeController.orig_GetDamageType
                                                    orig, CrocoDamageTypeController self) {
       // While Breath fires, the cloud gets Generic damage. DamageDealt then applies the passive
@@ -431,7 +412,6 @@ namespace FendaRel {
     }
 
     private void DamageDealt(DamageReport report) {
-      // Passive logic
       if (!NetworkServer.active || !breathProjectilePrefab || report.damageDealt <= 0f ||
           report.damageInfo.rejected || !report.victimBody || !report.attacker) { return; }
       ProjectileController projectile = report.damageInfo.inflictor
@@ -462,7 +442,6 @@ namespace FendaRel {
       DotController.InflictDot(ref info);
     }
 
-    // Descriptions
     private static string Description(On.RoR2.Language.orig_GetLocalizedStringByToken orig,
                                       Language self, string token) {
       // Tokens with no replacement return null and fall through to the game's text.

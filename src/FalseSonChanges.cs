@@ -85,33 +85,33 @@ namespace FendaRel
 
         private static void BurstRefill(ILContext il)
         {
-            ILCursor f = new ILCursor(il);
+            ILCursor cursor = new ILCursor(il);
             // Ceil is inserted before the rounding site, so a refill of 2.3 becomes 3 before the
             // original rounding sees it.
-            f.Goto(FalseSonBalance.BurstRoundSite(il.Body), MoveType.Before);
-            f.EmitDelegate<Func<float, float>>(value => Mathf.Ceil(value));
+            cursor.Goto(FalseSonBalance.BurstRoundSite(il.Body), MoveType.Before);
+            cursor.EmitDelegate<Func<float, float>>(value => Mathf.Ceil(value));
         }
 
         private static void DeathMark(ILContext il)
         {
-            ILCursor f = new ILCursor(il);
+            ILCursor cursor = new ILCursor(il);
             // The HasDotActive call is swapped for a delegate with the same stack shape
             // (controller, index) -> bool.
-            f.Goto(FalseSonBalance.DeathMarkDotSite(il.Body), MoveType.Before); f.Remove();
+            cursor.Goto(FalseSonBalance.DeathMarkDotSite(il.Body), MoveType.Before); cursor.Remove();
             // Lunar Ruin reports as inactive here, so it never counts toward Death Mark's debuff
             // total.
-            f.EmitDelegate<Func<DotController, DotController.DotIndex, bool>>((dot, index) => index != DotController.DotIndex.LunarRuin && dot.HasDotActive(index));
+            cursor.EmitDelegate<Func<DotController, DotController.DotIndex, bool>>((dot, index) => index != DotController.DotIndex.LunarRuin && dot.HasDotActive(index));
         }
 
         private static void Growth(ILContext il) { FalseSonBalance.PatchGrowth(il.Body); }
 
         private static void Step(ILContext il)
         {
-            ILCursor f = new ILCursor(il);
+            ILCursor cursor = new ILCursor(il);
             // Throwing makes Enable's catch dispose every hook already installed.
-            if (!f.TryGotoNext(MoveType.After, i => i.Operand is MethodReference c && c.Name == "InitMeleeOverlap")) throw new InvalidOperationException("Step of the Brothers overlap creation changed.");
+            if (!cursor.TryGotoNext(MoveType.After, i => i.Operand is MethodReference c && c.Name == "InitMeleeOverlap")) throw new InvalidOperationException("Step of the Brothers overlap creation changed.");
             // The overlap is returned so the stack stays as the original code expects.
-            f.EmitDelegate<Func<OverlapAttack, OverlapAttack>>(a => { a.procCoefficient = 0f; return a; });
+            cursor.EmitDelegate<Func<OverlapAttack, OverlapAttack>>(a => { a.procCoefficient = 0f; return a; });
         }
         private void LaserTick(On.EntityStates.FalseSon.LaserFatherCharged.orig_FireBullet orig, LaserFatherCharged self, Transform model, Ray ray, string muzzle, float distance)
         { counters.GetValue(self, _ => new LaserRuinCounter()).BeginTick(); orig(self, model, ray, muzzle, distance); }
@@ -123,12 +123,12 @@ namespace FendaRel
 
         private void LaserBullet(ILContext il)
         {
-            ILCursor f = new ILCursor(il);
-            f.Goto(FalseSonBalance.BulletFireSite(il.Body), MoveType.Before);
+            ILCursor cursor = new ILCursor(il);
+            cursor.Goto(FalseSonBalance.BulletFireSite(il.Body), MoveType.Before);
             // The state is pushed after the bullet already on the stack; the delegate returns the
             // bullet so the original fire call still consumes it.
-            f.Emit(OpCodes.Ldarg_0);
-            f.EmitDelegate<Func<BulletAttack, LaserFatherCharged, BulletAttack>>((bullet, state) =>
+            cursor.Emit(OpCodes.Ldarg_0);
+            cursor.EmitDelegate<Func<BulletAttack, LaserFatherCharged, BulletAttack>>((bullet, state) =>
             {
                 // The same counter that LaserTick advances is captured, so hit callbacks always
                 // use the state that fired.

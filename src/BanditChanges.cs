@@ -30,7 +30,7 @@ namespace FendaRel
                 if (ChangeGroups.Enabled("Bandit", "Primary"))
                     Add(delegate { On.RoR2.Skills.SkillCatalog.SetSkillDefs += SkillDefs; }, delegate { On.RoR2.Skills.SkillCatalog.SetSkillDefs -= SkillDefs; });
                 if (ChangeGroups.Enabled("Bandit", "Primary"))
-                    Add(delegate { On.EntityStates.Bandit2.Weapon.Bandit2FirePrimaryBase.OnEnter += FireInterval; }, delegate { On.EntityStates.Bandit2.Weapon.Bandit2FirePrimaryBase.OnEnter -= FireInterval; });
+                    Add(delegate { On.EntityStates.Bandit2.Weapon.Bandit2FirePrimaryBase.OnEnter += ReduceBloom; }, delegate { On.EntityStates.Bandit2.Weapon.Bandit2FirePrimaryBase.OnEnter -= ReduceBloom; });
                 if (ChangeGroups.Enabled("Bandit", "Primary"))
                     Add(delegate { On.RoR2.GenericSkill.CanExecute += CanFireBlast; }, delegate { On.RoR2.GenericSkill.CanExecute -= CanFireBlast; });
                 if (ChangeGroups.Enabled("Bandit", "Primary"))
@@ -113,7 +113,7 @@ namespace FendaRel
             orig(skillDefs);
         }
 
-        private static void FireInterval(On.EntityStates.Bandit2.Weapon.Bandit2FirePrimaryBase.orig_OnEnter orig, EntityStates.Bandit2.Weapon.Bandit2FirePrimaryBase self)
+        private static void ReduceBloom(On.EntityStates.Bandit2.Weapon.Bandit2FirePrimaryBase.orig_OnEnter orig, EntityStates.Bandit2.Weapon.Bandit2FirePrimaryBase self)
         {
             // Halves the per-shot bloom only for Blast; other primaries sharing this base keep
             // theirs.
@@ -142,16 +142,12 @@ namespace FendaRel
                 // Only the body with effective authority records or blocks shots.
                 if (body != null && body.hasEffectiveAuthority)
                 {
-                    CharacterBody owner = self.outer.GetComponent<CharacterBody>();
-                    if (owner)
-                    {
-                        BlastShotClock clock = shotClocks.GetValue(owner, _ => new BlastShotClock());
-                        // A shot inside the minimum interval is dropped: the bullet is not fired,
-                        // and the clock keeps its previous shot time.
-                        if (!clock.CanFire(Time.fixedTime))
-                            return;
-                        clock.RecordShot(Time.fixedTime);
-                    }
+                    BlastShotClock clock = shotClocks.GetValue(body, _ => new BlastShotClock());
+                    // A shot inside the minimum interval is dropped: the bullet is not fired,
+                    // and the clock keeps its previous shot time.
+                    if (!clock.CanFire(Time.fixedTime))
+                        return;
+                    clock.RecordShot(Time.fixedTime);
                 }
             }
             orig(self, ray);

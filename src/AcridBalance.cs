@@ -408,7 +408,7 @@ namespace FendaRel {
       // While Breath fires, the cloud gets Generic damage. DamageDealt then applies the passive
       // effect with its own tick rules.
       return breathProjectileSetupDepth > 0
-        ? (DamageTypeCombo)DamageType.Generic : orig(self);
+        ? DamageType.Generic : orig(self);
     }
 
     private void DamageDealt(DamageReport report) {
@@ -416,10 +416,9 @@ namespace FendaRel {
           report.damageInfo.rejected || !report.victimBody || !report.attacker) { return; }
       ProjectileController projectile = report.damageInfo.inflictor
         ? report.damageInfo.inflictor.GetComponent<ProjectileController>() : null;
-      GameObject cloudPrefab = breathProjectilePrefab;
       // The cloud is identified by comparing catalog prefabs, not by name.
-      if (projectile == null || !projectile || ProjectileCatalog.GetProjectilePrefab(
-            projectile.catalogIndex) != cloudPrefab) { return; }
+      if (!projectile || ProjectileCatalog.GetProjectilePrefab(
+            projectile.catalogIndex) != breathProjectilePrefab) { return; }
       var damageType = report.attacker.GetComponent<CrocoDamageTypeController>();
       if (!damageType || !damageType.passiveSkillSlot) { return; }
       // Any passive other than the Blight skill falls back to Poison.

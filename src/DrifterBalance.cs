@@ -188,7 +188,7 @@ namespace FendaRel
             orig(self);
             // Velocity is changed only on the server.
             if (!UnityEngine.Networking.NetworkServer.active || !self ||
-                !((Behaviour)self).isActiveAndEnabled)
+                !self.isActiveAndEnabled)
             {
                 return;
             }

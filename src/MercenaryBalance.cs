@@ -40,8 +40,8 @@ namespace FendaRel
             // This requires baseDuration / attackSpeedStat. Scaling right after the load then
             // gives (baseDuration * 0.75) / attackSpeedStat. For example, 1 s at 1.5 attack speed
             // gives 0.5 s.
-            if (!(baseDuration.Next.OpCode == OpCodes.Ldarg_0 && baseDuration.Next.Next.Operand is Mono.Cecil.FieldReference
-                && ((Mono.Cecil.FieldReference)baseDuration.Next.Next.Operand).Name == "attackSpeedStat"
+            if (!(baseDuration.Next.OpCode == OpCodes.Ldarg_0 && baseDuration.Next.Next.Operand is Mono.Cecil.FieldReference speed
+                && speed.Name == "attackSpeedStat"
                 && baseDuration.Next.Next.Next.OpCode == OpCodes.Div))
                 throw new InvalidOperationException("Rising Thunder duration layout changed.");
             var processor = body.GetILProcessor();

@@ -1,24 +1,28 @@
 using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using BepInEx.Logging;
 using EntityStates;
 using EntityStates.Bandit2.Weapon;
 using RoR2;
 using RoR2.Skills;
+using RoR2.UI;
 using UnityEngine;
 
 namespace FendaRel
 {
     internal sealed class BanditChanges : IDisposable
     {
-        private readonly BepInEx.Logging.ManualLogSource log;
+        private readonly ManualLogSource log;
         private SkillDef rifleSkill;
         private int originalMaxStock;
-        private readonly System.Collections.Generic.List<Action> cleanup = new System.Collections.Generic.List<Action>();
-        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<global::RoR2.UI.CrosshairController, Transform[]> stockPipLayouts =
-            new System.Runtime.CompilerServices.ConditionalWeakTable<global::RoR2.UI.CrosshairController, Transform[]>();
-        private System.Runtime.CompilerServices.ConditionalWeakTable<global::RoR2.CharacterBody, BlastShotClock> shotClocks =
-            new System.Runtime.CompilerServices.ConditionalWeakTable<global::RoR2.CharacterBody, BlastShotClock>();
+        private readonly List<Action> cleanup = new List<Action>();
+        private readonly ConditionalWeakTable<CrosshairController, Transform[]> stockPipLayouts =
+            new ConditionalWeakTable<CrosshairController, Transform[]>();
+        private ConditionalWeakTable<CharacterBody, BlastShotClock> shotClocks =
+            new ConditionalWeakTable<CharacterBody, BlastShotClock>();
 
-        internal BanditChanges(BepInEx.Logging.ManualLogSource log)
+        internal BanditChanges(ManualLogSource log)
         {
             this.log = log;
         }
@@ -84,7 +88,7 @@ namespace FendaRel
             cleanup.Clear();
             // A fresh table drops every shot clock, so re-enabling starts with no interval in
             // force.
-            shotClocks = new System.Runtime.CompilerServices.ConditionalWeakTable<CharacterBody, BlastShotClock>();
+            shotClocks = new ConditionalWeakTable<CharacterBody, BlastShotClock>();
         }
 
         private void SkillDefs(On.RoR2.Skills.SkillCatalog.orig_SetSkillDefs orig, SkillDef[] skillDefs)

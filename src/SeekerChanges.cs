@@ -29,11 +29,11 @@ internal static class SeekerBalance
     /// </summary>
     internal static void PatchReprieveSpeed(Mono.Cecil.Cil.MethodBody body, bool enter)
     {
-        var store = body.Instructions.Single(i => i.OpCode == (enter ? OpCodes.Stfld : OpCodes.Ldfld) &&
+        var speedAccess = body.Instructions.Single(i => i.OpCode == (enter ? OpCodes.Stfld : OpCodes.Ldfld) &&
             i.Operand is FieldReference { DeclaringType.FullName: "RoR2.SojournVehicleBase" } f && f.Name == (enter ? "startingSpeed" : "trueEndSpeed"));
         var il = body.GetILProcessor();
         var multiply = Instruction.Create(OpCodes.Ldc_R4, ReprieveSpeedMultiplier);
-        if (enter) il.InsertBefore(store, multiply); else il.InsertAfter(store, multiply);
+        if (enter) il.InsertBefore(speedAccess, multiply); else il.InsertAfter(speedAccess, multiply);
         il.InsertAfter(multiply, Instruction.Create(OpCodes.Mul));
     }
 
@@ -61,10 +61,10 @@ internal static class SeekerBalance
         // so both bounds end up in the same units.
         var multiply = Instruction.Create(OpCodes.Ldc_R4, ReprieveSpeedMultiplier);
         il.InsertAfter(previous, multiply);
-        var scaleCoefficient = Instruction.Create(OpCodes.Mul);
-        il.InsertAfter(multiply, scaleCoefficient);
+        var scaleMaximum = Instruction.Create(OpCodes.Mul);
+        il.InsertAfter(multiply, scaleMaximum);
         var method = typeof(SeekerBalance).GetMethod(nameof(ReprieveTurnCoefficient), BindingFlags.NonPublic | BindingFlags.Static)!;
-        il.InsertAfter(scaleCoefficient, Instruction.Create(OpCodes.Call, body.Method.Module.ImportReference(method)));
+        il.InsertAfter(scaleMaximum, Instruction.Create(OpCodes.Call, body.Method.Module.ImportReference(method)));
     }
 
     /// <summary>
